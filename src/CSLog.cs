@@ -1,0 +1,12 @@
+using UnityEngine;
+
+namespace BetterStoves
+{
+    /// <summary>
+    /// Carries an ordering number and nothing else.
+    /// </summary>
+    public class CSLog : MonoBehaviour
+    {
+        public int order;
+    }
+}

@@ -1,0 +1,11 @@
+using BepInEx;
+using BepInEx.Logging;
+using HarmonyLib;
+using UnityEngine;
+
+namespace BetterStoves {
+    /// <summary>
+    /// Adds no members of its own; everything comes from StoveLogOrder.
+    /// </summary>
+    public class HLog : StoveLogOrder { }
+}

@@ -1,0 +1,18 @@
+using BepInEx.Logging;
+#pragma warning disable CS0618
+#pragma warning restore CS0618
+using System.Reflection.Emit;
+using System.Runtime.CompilerServices;
+using HarmonyLib;
+using UnityEngine;
+
+namespace BetterStoves
+{
+    public class TSLog : MonoBehaviour
+    {
+        /// <summary>
+        /// Holds a number for other code to read; nothing here uses it.
+        /// </summary>
+        public int order;
+    }
+}
