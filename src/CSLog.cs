@@ -5,8 +5,5 @@ namespace BetterStoves
     /// <summary>
     /// Carries an ordering number and nothing else.
     /// </summary>
-    public class CSLog : MonoBehaviour
-    {
-        public int order;
-    }
+    public class CSLog : StoveLogOrder { }
 }

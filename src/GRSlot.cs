@@ -97,9 +97,7 @@ namespace BetterStoves {
     /// <summary>
     /// A log's place in the order it was laid.
     /// </summary>
-    public class GRLog : MonoBehaviour {
-        public int order;
-    }
+    public class GRLog : StoveLogOrder { }
 
     // ------------------------------------------ the range's cooking places
 

@@ -1071,7 +1071,7 @@ namespace BetterStoves
         }
 
         /// <summary>True for a Vittles pan (save numbers 32707 to 32712).</summary>
-        internal static bool IsVittlesPan(Component c)
+        internal static bool IsVittlesPan(UnityEngine.Component c)
         {
             SaveablePrefab sp = c != null ? c.GetComponent<SaveablePrefab>() : null;
             return sp != null && sp.prefabIndex >= 32707 && sp.prefabIndex <= 32712;

@@ -10,6 +10,7 @@ namespace BetterStoves {
     /// spoils over game time, steams while hot, and what is in it is kept in the save file.
     /// </summary>
     public class SoupMug : MonoBehaviour {
+        public static bool VittlesHasIt;   // set by the Vittles mod when it fills mugs itself
         public float foodPerUnit;
         public float vitPerUnit;
         public float protPerUnit;
@@ -35,7 +36,7 @@ namespace BetterStoves {
         internal static bool TakesSoup(ShipItemBottle b) {
             // A mug already holding another liquid is refused; an empty one (health zero or less)
             // may take soup whatever its amount says.
-            return b != null && b.sold && !GalleyRangePlugin.IsStirFry(b) && b.GetCapacity() <= MaxVessel
+            return b != null && b.sold && !GalleyRangePlugin.IsVittlesPan(b) && b.GetCapacity() <= MaxVessel
                 && (b.health <= 0f || LiquidOf(b.amount) == Liquid);
         }
 

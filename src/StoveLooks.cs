@@ -39,6 +39,8 @@ namespace BetterStoves
         static readonly List<Look> _looks = new List<Look>();
         static bool _syncing;
         internal static int Version;
+        // Time.time of the last load of a save's mod data; below zero until one happens.
+        internal static float LoadedAt = -1f;
 
         internal static Look Add<T>(ConfigFile cfg, ConfigEntry<T> entry, string key,
                                     string what, Type item,
@@ -63,6 +65,27 @@ namespace BetterStoves
             _looks.Add(l);
             entry.SettingChanged += (s, e) => Changed(l);
             return l;
+        }
+
+        // The pane's default was "clear" before it became "crinkled", and an older
+        // config file still holds "clear". It is moved to "crinkled" once, the F1
+        // line and the default alike; a hidden line records that this was done,
+        // so a player who picks "clear" afterwards keeps it.
+        internal static void CrinkleOnce(ConfigFile cfg, string section, ConfigEntry<string> glass, Look l)
+        {
+            var done = cfg.Bind(section, "Glass pane crinkled once", false,
+                new ConfigDescription("Set once the pane of an older config was moved from clear to crinkled.",
+                    null, new System.ComponentModel.BrowsableAttribute(false)));
+            if (done.Value) return;
+            done.Value = true;
+            if (glass.Value != "clear") return;
+            _syncing = true;
+            try
+            {
+                glass.Value = "crinkled";
+                l.deflt.SetSerializedValue("crinkled");
+            }
+            finally { _syncing = false; }
         }
 
         // What a stove uses for a look: the line it was told of its own, or
@@ -346,6 +369,7 @@ namespace BetterStoves
             // The new map replaces the old one even when reading failed, so no stove keeps a value
             // from an earlier save; a bad line loses only what was read up to it.
             _own = made;
+            LoadedAt = Time.time;
             Version++;
         }
     }

@@ -8,11 +8,5 @@ using UnityEngine;
 
 namespace BetterStoves
 {
-    public class TSLog : MonoBehaviour
-    {
-        /// <summary>
-        /// Holds a number for other code to read; nothing here uses it.
-        /// </summary>
-        public int order;
-    }
+    public class TSLog : StoveLogOrder { }
 }

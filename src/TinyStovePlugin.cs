@@ -165,7 +165,7 @@ namespace BetterStoves
                         new[] { "none", "clear", "game", "crinkled" })));
             LookGlass = StoveLooks.Add(Config, GlassMode, "tiny.glass",
                 "tiny stove's glass pane", typeof(TinyStoveItem),
-                after: () => { try { ApplyGlass(); } catch (Exception) { } });
+                onDefault: () => { try { ApplyGlass(); } catch (Exception) { } });
             StoveLooks.CrinkleOnce(Config, "Tiny Stove", GlassMode, LookGlass);
             PotRail = Config.Bind("Tiny Stove", "Pot rail", true,
                 "The safety rail round the top that keeps a pot from sliding off in a seaway. Switch "
@@ -173,7 +173,7 @@ namespace BetterStoves
                 + "stove only; anywhere else, every stove not set by hand and the ones for sale.");
             LookRail = StoveLooks.Add(Config, PotRail, "tiny.rail",
                 "tiny stove's pot rail", typeof(TinyStoveItem),
-                after: () => { try { ApplyRail(); } catch (Exception) { } });
+                onDefault: () => { try { ApplyRail(); } catch (Exception) { } });
             ReportShapes = Config.Bind("Tiny Stove", "Report each stove shape", false,
                 new BepConfig("Three seconds after a stove appears, the first three write a line to "
                     + "the log saying where their picture, pointing box and physics body are. For "
