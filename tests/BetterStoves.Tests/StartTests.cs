@@ -1,3 +1,6 @@
+using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using BepInEx.Bootstrap;
 using Xunit;
@@ -24,6 +27,39 @@ namespace BetterStoves.Tests
             Assert.DoesNotContain("could not", log);
             Assert.DoesNotContain("NO BUNDLE", log);
             for (int i = 32701; i <= 32706; i++) Assert.NotNull(PrefabsDirectory.instance.directory[i]);
+        }
+    
+
+        private static string RunStart(string folder)
+        {
+            var run = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, UseShellExecute = false };
+            run.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "example.dll"));
+            run.ArgumentList.Add("1");
+            using (Process p = Process.Start(run))
+            {
+                string output = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                Assert.Equal(0, p.ExitCode);
+                return output;
+            }
+        }
+
+        [Fact]
+        public void AnOlderConfigsClearPaneIsCrinkledOnceAndAPlayersClearStays()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "betterstoves-start-" + Guid.NewGuid().ToString("N"));
+            string cfg = Path.Combine(folder, "BepInEx", "config", "com.alsatra.sailwind.betterstoves.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(cfg));
+            File.WriteAllText(cfg, "[Tiny Stove]\n\nGlass pane = clear\n");
+            RunStart(folder);
+            string text = File.ReadAllText(cfg);
+            Assert.Contains("\nGlass pane = crinkled", text);
+            Assert.Contains("\nDefault Glass pane = crinkled", text);
+
+            File.WriteAllText(cfg, text.Replace("\nGlass pane = crinkled", "\nGlass pane = clear"));
+            RunStart(folder);
+            Assert.Contains("\nGlass pane = clear", File.ReadAllText(cfg));
+            Directory.Delete(folder, true);
         }
     }
 }
