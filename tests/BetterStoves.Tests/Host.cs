@@ -1,10 +1,8 @@
-// The host's part for the tests, as the example does it: one plug-in load for the whole run (Harmony
+// The host's part for the tests: the start (example/Program.cs) run once for the whole test run (Harmony
 // patches are process-wide), in a fresh working folder, with the log kept for the tests to read.
 using System;
 using System.IO;
 using System.Text;
-using BepInEx.Bootstrap;
-using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -25,7 +23,7 @@ namespace BetterStoves.Tests
             public override void WriteLine(string s) { Write(s + "\n"); }
         }
 
-        /// <summary>Loads the plug-in (once) and starts the game, as the start does.</summary>
+        /// <summary>Runs the start once: the plug-in loaded, the game started, five frames.</summary>
         public static void Start()
         {
             if (Folder != null) return;
@@ -33,13 +31,7 @@ namespace BetterStoves.Tests
             Directory.CreateDirectory(Folder);
             Directory.SetCurrentDirectory(Folder);
             Console.SetOut(new Tee(Console.Out));
-            string dir = AppContext.BaseDirectory;
-            Chainloader.Start(Path.Combine(dir, "BetterStoves.dll"), Path.Combine(dir, "HooksHangMore.dll"),
-                Path.Combine(dir, "ConfigurationManager.dll"));
-            GameObject game = new GameObject("game");
-            game.AddComponent<SaveLoadManager>();
-            game.AddComponent<PrefabsDirectory>();
-            EngineLoop.Run(5);
+            Program.Main(new[] { "5" });
         }
 
         /// <summary>Everything logged so far.</summary>
