@@ -60,6 +60,8 @@ public class PrefabsDirectory : MonoBehaviour
         directory[Log] = Firewood(h);
         directory[SoupPot] = Pot(h, SoupPot, "pot", 0.28f, 10f, 60);
         directory[BigPot] = Pot(h, BigPot, "pot big", 0.4f, 20f, 250);
+        // The game's crinkled window glass, loaded with its windows.
+        new Material(Shader.Find("Legacy Shaders/Transparent/Diffuse")) { name = "glass window transparent cleaner" };
         directory[Mug] = MugPrefab(h);
         PopulateShipItems();
     }
@@ -73,7 +75,7 @@ public class PrefabsDirectory : MonoBehaviour
     }
 
     // A stove: body with a mesh collider, a tagged sub-collider, extras, two cook places, and the firebox
-    // with its fire and light; the smoke rises from the top.
+    // with its fire and light; the smoke rises from the top (the Al'Ankh stove, 107, has none).
     private static GameObject Stove(Transform holder, int index, string name, Vector3 size, int value, float mass)
     {
         GameObject go = Solid(name, holder, Vector3.zero, new Vector3(0f, size.y / 2f, 0f), size);
@@ -102,7 +104,7 @@ public class PrefabsDirectory : MonoBehaviour
         StoveFuelTrigger fuel = box.AddComponent<StoveFuelTrigger>();
         fuel.cookTrigger = cooks[0];
         fuel.fireParticles = Particles("fire", box.transform, Vector3.zero, 20f);
-        fuel.smokeParticles = Particles("smoke", go.transform, new Vector3(0f, size.y + 0.4f, 0f), 6f);
+        if (index != 107) fuel.smokeParticles = Particles("smoke", go.transform, new Vector3(0f, size.y + 0.4f, 0f), 6f);
         fuel.light = Part("fire light", box.transform, Vector3.zero).AddComponent<Light>();
         fuel.light.type = LightType.Point;
         fuel.light.color = new Color(1f, 0.55f, 0.2f);

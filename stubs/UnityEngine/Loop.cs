@@ -11,10 +11,6 @@ namespace UnityEngine
     // Host side (not Unity's): runs frames.
     public static class EngineLoop
     {
-        private static readonly List<KeyValuePair<float, Object>> Timed = new List<KeyValuePair<float, Object>>();
-
-        internal static void Later(float at, Object obj) { Timed.Add(new KeyValuePair<float, Object>(at, obj)); }
-
         public static void Run(int frames, float deltaTime = 0.02f)
         {
             for (int i = 0; i < frames; i++) Step(deltaTime);
@@ -31,8 +27,6 @@ namespace UnityEngine
             foreach (Coroutine c in Routines()) if (!c.done && c.wait != Coroutine.EndOfFrame) c.Tick();
             foreach (MonoBehaviour b in Behaviours())
                 if (b.started && Running(b)) b.Call("LateUpdate");
-            foreach (KeyValuePair<float, Object> t in Timed.ToArray())
-                if (t.Key <= Time.time) { Timed.Remove(t); Object.Destroy(t.Value); }
             Object.FlushPending();
             foreach (Coroutine c in Routines()) if (!c.done && c.wait == Coroutine.EndOfFrame) c.Tick();
             Object.FlushPending();
@@ -113,7 +107,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static string version { get; set; } = "0.1";
+        public static string version { get { return "0.1"; } }
         public static string unityVersion { get { return "2021.3.0f1"; } }
     }
 

@@ -46,19 +46,8 @@ namespace UnityEngine
 
         internal static readonly List<Object> Pending = new List<Object>();
 
-        public static void Destroy(Object obj) { Destroy(obj, 0f); }
-        public static void Destroy(Object obj, float t)
-        {
-            if (Dead(obj)) return;
-            if (t > 0f) { EngineLoop.Later(Time.time + t, obj); return; }
-            if (!Pending.Contains(obj)) Pending.Add(obj);
-        }
-        public static void DestroyImmediate(Object obj) { DestroyImmediate(obj, false); }
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
-        {
-            if (Dead(obj)) return;
-            obj.Kill();
-        }
+        public static void Destroy(Object obj) { if (!Dead(obj) && !Pending.Contains(obj)) Pending.Add(obj); }
+        public static void DestroyImmediate(Object obj) { if (!Dead(obj)) obj.Kill(); }
         internal virtual void Kill() { destroyed = true; Live.Remove(_id); }
 
         internal static void FlushPending()
@@ -97,14 +86,8 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object { return (T)Copy(original, null, false); }
         public static T Instantiate<T>(T original, Transform parent) where T : Object { return (T)Copy(original, parent, false); }
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object { return (T)Copy(original, parent, worldPositionStays); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object { return Instantiate(original, position, rotation, null); }
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            T copy = (T)Copy(original, parent, false, true, position, rotation);
-            return copy;
-        }
 
-        private static Object Copy(Object original, Transform parent, bool worldPositionStays, bool place = false, Vector3 position = default, Quaternion rotation = default)
+        private static Object Copy(Object original, Transform parent, bool worldPositionStays)
         {
             if (Dead(original)) throw new ArgumentException("The Object you want to instantiate is null.");
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -120,8 +103,7 @@ namespace UnityEngine
             Cloner.Fill(map);
             Transform rt = root.transform, st = source.transform;
             rt.SetParentQuiet(parent);
-            if (place) { rt.position = position; rt.rotation = rotation; }
-            else if (parent == null || worldPositionStays) { rt.position = st.position; rt.rotation = st.rotation; }
+            if (parent == null || worldPositionStays) { rt.position = st.position; rt.rotation = st.rotation; }
             root.Refresh();
             return map[original];
         }
@@ -216,13 +198,14 @@ namespace UnityEngine
                 foreach (object e in (IList)v) n.Add(Value(e, null, map));
                 return n;
             }
-            if (t.IsDefined(typeof(SerializableAttribute), false) && !t.Namespace.StartsWith("System") && t.GetConstructor(Type.EmptyTypes) != null)
+            if (t.Namespace != null && t.Namespace.StartsWith("System")) return fresh;
+            if (t.IsDefined(typeof(SerializableAttribute), false) && t.GetConstructor(Type.EmptyTypes) != null)
             {
                 object n = Activator.CreateInstance(t);
                 for (Type b = t; b != null && b != typeof(object); b = b.BaseType) CopyFields(b, v, n, map);
                 return n;
             }
-            return fresh;
+            return v;
         }
     }
 
@@ -281,7 +264,11 @@ namespace UnityEngine
             {
                 _live = live;
                 foreach (Component c in components.ToArray())
-                    if (live) c.WakeUp(); else c.Sleep();
+                {
+                    if (_live != live || destroyed) return;
+                    if (c.destroyed) continue;
+                    if (live) c.WakeUp(); else if (c.awoken) c.Sleep();
+                }
             }
             foreach (Transform child in transform.children.ToArray()) child.gameObject.Refresh();
         }
@@ -391,7 +378,7 @@ namespace UnityEngine
         internal virtual void Sleep() { }
         internal override void Kill()
         {
-            if (_gameObject.live) Sleep();
+            if (_gameObject.live && awoken) Sleep();
             if (!(this is Transform)) _gameObject.components.Remove(this);
             base.Kill();
         }
@@ -430,7 +417,6 @@ namespace UnityEngine
                 m = t.GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
             return Messages[(type, name)] = m;
         }
-        internal bool Has(string name) { return Message(GetType(), name) != null; }
         internal void Call(string name)
         {
             MethodInfo m = Message(GetType(), name);
@@ -457,9 +443,8 @@ namespace UnityEngine
         internal override void OnDisabled() { Call("OnDisable"); }
         internal override void Kill()
         {
-            bool wasAwake = awoken && gameObject.live;
-            if (gameObject.live) Sleep();
-            if (wasAwake) Call("OnDestroy");
+            if (gameObject.live && awoken) Sleep();
+            if (awoken) Call("OnDestroy");
             StopAllCoroutines();
             gameObject.components.Remove(this);
             destroyed = true;
@@ -468,6 +453,7 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
+            if (!gameObject.live) { Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!"); return null; }
             var c = new Coroutine(this, routine);
             routines.Add(c);
             c.Step();

@@ -32,7 +32,11 @@ namespace BetterStoves.Tests
             Directory.SetCurrentDirectory(Folder);
             Console.SetOut(new Tee(Console.Out));
             Program.Main(new[] { "5" });
+            StartLog = Log;
         }
+
+        /// <summary>What the start logged.</summary>
+        public static string StartLog { get; private set; }
 
         /// <summary>Everything logged so far.</summary>
         public static string Log { get { lock (_log) return _log.ToString(); } }

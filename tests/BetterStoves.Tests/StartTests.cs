@@ -19,7 +19,7 @@ namespace BetterStoves.Tests
             Assert.Contains(typeof(GalleyRangePlugin), parts);
             Assert.Contains(typeof(CabinStovePlugin), parts);
             Assert.Contains(typeof(HearthStovesPlugin), parts);
-            string log = Host.Log;
+            string log = Host.StartLog;
             Assert.Contains("Better Stoves 1.0.20: the Tiny Stove", log);
             foreach (string armed in new[] { "Tiny Stove 1.0.20: armed", "Galley Range 1.0.20: armed", "Cabin Stove 1.0.20: armed",
                 "Hearth stoves: armed", "Save watch: armed", "Quiet start: armed" })
