@@ -51,7 +51,8 @@ namespace AlveLia {
             foreach (object a in args) sig.Append('_').Append(Convert.ToString(a, System.Globalization.CultureInfo.InvariantCulture));
             string key = sig.ToString().Replace('|', '_');
             _sigs.Add(new KeyValuePair<string, Texture2D>(key, tex));
-            if (_folder != null) ApplySig(key, tex);
+            if (_folder == null) return tex;
+            ApplySig(key, tex);
             _sigsDone = _sigs.Count;
             return tex;
         }
