@@ -97,7 +97,7 @@ namespace BetterStoves.Tests
             }
         }
 
-        // A start of its own (the example, in a copy of the output folder) without the bundle and with an old single mark.
+        // A start of its own (the example, in a copy of the output folder) without the bundles and with an old single mark.
         [Fact]
         public void J2_J7_StartWithoutTheBundleAndWithAnOldSingleMark()
         {
@@ -108,7 +108,8 @@ namespace BetterStoves.Tests
             try
             {
                 foreach (var f in Directory.GetFiles(AppContext.BaseDirectory))
-                    if (Path.GetFileName(f) != "tinystove") File.Copy(f, Path.Combine(run, Path.GetFileName(f)));
+                    if (Array.IndexOf(new[] { "tinystove", "cabinstove", "galleyrange", "hearthstoves" }, Path.GetFileName(f)) < 0)
+                        File.Copy(f, Path.Combine(run, Path.GetFileName(f)));
                 File.WriteAllText(cfg, "[Tiny Stove]\nUse the marked spot = true\nMarked spot shop = island 7 old port\n"
                     + "Marked spot x = 1.5\nMarked spot z = -2\nMarked spot facing = 30\n");
                 var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet", "example.dll 5")
@@ -117,6 +118,10 @@ namespace BetterStoves.Tests
                 using (var p = Process.Start(start)) { output = p.StandardOutput.ReadToEnd(); p.WaitForExit(); }
                 Assert.Contains("a plain Aestrin stove stands in under number 32701", output);
                 Assert.Contains("prefab list: 32701 tiny cast iron stove (stand-in)", output);
+                // The other parts stand in the same way without their bundles.
+                Assert.Contains("a plain Al'Ankh stove stands in under number 32704", output);
+                foreach (string line in new[] { "32702 galley range", "32703 copper boiler", "32704 cabin stove", "32705 camboose", "32706 brick galley" })
+                    Assert.Contains("prefab list: " + line + " (stand-in)", output);
                 string text = File.ReadAllText(cfg);
                 Assert.Contains(";island 7 old port|1.5|-999|-2|30\n", text);
                 Assert.Contains("Use the marked spot = false", text);
