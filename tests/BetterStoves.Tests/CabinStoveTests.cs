@@ -61,13 +61,6 @@ namespace BetterStoves.Tests
 
         private static Transform[] Spots(Transform seller) { return seller.Cast<Transform>().Where(c => c.name == "cabin stove (shop spot)").ToArray(); }
 
-        private static Camera Eye(Vector3 at, Quaternion facing)
-        {
-            GameObject go = new GameObject("eye") { tag = "MainCamera" };
-            go.transform.SetPositionAndRotation(at, facing);
-            return go.AddComponent<Camera>();
-        }
-
         [Fact]
         public void J3_BuiltFromTheAlAnkhIntoSaveNumber32704()
         {
@@ -169,7 +162,7 @@ namespace BetterStoves.Tests
                 SceneManager.LoadScene("port");
                 EngineLoop.Run(150);
                 Vector3 was = Assert.Single(Spots(seller)).position;
-                eye = Eye(seller.TransformPoint(new Vector3(-3f, 1.6f, 1.5f)), seller.rotation * Quaternion.Euler(0f, 180f, 0f));
+                eye = Host.Eye(seller.TransformPoint(new Vector3(-3f, 1.6f, 1.5f)), seller.rotation * Quaternion.Euler(0f, 180f, 0f));
                 MarkSpot.Value = true;
                 EngineLoop.Run(3);
                 Assert.False(MarkSpot.Value);
@@ -195,7 +188,7 @@ namespace BetterStoves.Tests
         {
             Host.Start();
             GameObject root = Shop("cabin seller marks", -500f, -500f, 0f, out Transform seller), hand = new GameObject("hand");
-            Camera eye = Eye(new Vector3(5000f, 1.6f, 5000f), Quaternion.identity);
+            Camera eye = Host.Eye(new Vector3(5000f, 1.6f, 5000f), Quaternion.identity);
             try
             {
                 MarkSpot.Value = true;
@@ -301,7 +294,7 @@ namespace BetterStoves.Tests
             GameObject near = Stove(700f), far = Stove(710f);
             CabinStoveItem n = near.GetComponent<CabinStoveItem>(), f = far.GetComponent<CabinStoveItem>();
             float chimney = ChimneyDefault.Value;
-            Camera eye = Eye(new Vector3(700f, 1.5f, 0.5f), Quaternion.identity);
+            Camera eye = Host.Eye(new Vector3(700f, 1.5f, 0.5f), Quaternion.identity);
             try
             {
                 EngineLoop.Run(2);

@@ -69,13 +69,6 @@ namespace BetterStoves.Tests
 
         private static Transform RangeSpot(Transform fort) { return Spots(fort, "galley range (shop spot)").Single(); }
 
-        private static Camera Eye(Vector3 at, Quaternion facing)
-        {
-            GameObject g = new GameObject("player camera") { tag = "MainCamera" };
-            g.transform.SetPositionAndRotation(at, facing);
-            return g.AddComponent<Camera>();
-        }
-
         [Fact]
         public void RangeAndBoilerStandInTheDirectoryAndAnotherModsSlotIsLeftAlone()
         {
@@ -162,7 +155,7 @@ namespace BetterStoves.Tests
             var spot = new[] { G.SpotX, G.SpotZ, G.SpotYaw, G.BoilerSpotX, G.BoilerSpotZ, G.BoilerSpotYaw };
             float[] was = spot.Select(e => e.Value).ToArray();
             Transform fort = Fort(new Vector3(100f, 0f, 50f), 30f);
-            Camera cam = Eye(fort.TransformPoint(new Vector3(-20f, 1.6f, 62f)), fort.rotation * Quaternion.Euler(0f, 90f, 0f));
+            Camera cam = Host.Eye(fort.TransformPoint(new Vector3(-20f, 1.6f, 62f)), fort.rotation * Quaternion.Euler(0f, 90f, 0f));
             GoPointer hand = cam.gameObject.AddComponent<GoPointer>();
             try
             {
@@ -241,7 +234,7 @@ namespace BetterStoves.Tests
             Host.Start();
             GRRange a = Owned<GRRange>(32702), b = Owned<GRRange>(32702);
             b.transform.position = new Vector3(10f, 0f, 0f);
-            Camera cam = Eye(new Vector3(0f, 1.5f, 1f), Quaternion.identity);
+            Camera cam = Host.Eye(new Vector3(0f, 1.5f, 1f), Quaternion.identity);
             try
             {
                 G.ChimneyLength.Value = 3f;

@@ -37,13 +37,6 @@ namespace BetterStoves.Tests
             return stove.GetComponent<ShipItemStove>().slots.First(s => s.GetComponent<GRSlot>().kind == kind);
         }
 
-        private GameObject Eye(Vector3 at)
-        {
-            Camera c = Make<Camera>("test camera", at);
-            c.tag = "MainCamera";
-            return c.gameObject;
-        }
-
         // A port shop: its volume, a floor, and spawners selling the given prefabs along -x.
         private Transform Shop(string name, float x, params int[] stock)
         {
@@ -216,7 +209,8 @@ namespace BetterStoves.Tests
             string marks = Cam.Marks.Value, galMarks = Gal.Marks.Value;
             try
             {
-                GameObject eye = Eye(new Vector3(5000f, 1.6f, 0f));
+                GameObject eye = Host.Eye(new Vector3(5000f, 1.6f, 0f)).gameObject;
+                _made.Add(eye);
                 Cam.MarkSpot.Value = true;
                 EngineLoop.Step();
                 Assert.Equal("Stand in a port shop to mark the camboose spot.", NotificationUi.instance.text);
@@ -324,7 +318,7 @@ namespace BetterStoves.Tests
                 Assert.Equal(3f, b.transform.Find("galley_cap").localPosition.y, 3);
                 Assert.Equal(0.8f, c.transform.Find("camboose_pipe").localScale.y, 3);
 
-                GameObject eye = Eye(new Vector3(900f, 1f, -1f));
+                GameObject eye = Host.Eye(new Vector3(900f, 1f, -1f)).gameObject;
                 Cam.Chimney.Value = 1.5f;                                      // no camboose near: its default
                 Gal.Chimney.Value = 3f;
                 HearthStovesPlugin.SideSplash.Value = "left";

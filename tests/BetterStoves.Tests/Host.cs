@@ -38,6 +38,16 @@ namespace BetterStoves.Tests
         /// <summary>What the start logged.</summary>
         public static string StartLog { get; private set; }
 
+        /// <summary>The player's camera (tagged MainCamera) at a place, facing a way.</summary>
+        public static UnityEngine.Camera Eye(UnityEngine.Vector3 at, UnityEngine.Quaternion facing)
+        {
+            var go = new UnityEngine.GameObject("eye") { tag = "MainCamera" };
+            go.transform.SetPositionAndRotation(at, facing);
+            return go.AddComponent<UnityEngine.Camera>();
+        }
+
+        public static UnityEngine.Camera Eye(UnityEngine.Vector3 at) { return Eye(at, UnityEngine.Quaternion.identity); }
+
         /// <summary>Everything logged so far.</summary>
         public static string Log { get { lock (_log) return _log.ToString(); } }
 

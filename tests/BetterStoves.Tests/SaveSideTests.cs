@@ -26,15 +26,6 @@ namespace BetterStoves.Tests
             return stove;
         }
 
-        private static GameObject Eye(Vector3 at)
-        {
-            GameObject eye = new GameObject("eye");
-            eye.tag = "MainCamera";
-            eye.AddComponent<Camera>();
-            eye.transform.position = at;
-            return eye;
-        }
-
         [Fact]
         public void SaveClearsDeadEntriesFirst()
         {
@@ -101,7 +92,7 @@ namespace BetterStoves.Tests
             bool playing = GameState.playing;
             Dictionary<string, string> modData = GameState.modData;
             ShipItem kept = Stove(new Vector3(50f, 0f, 0f)), gone = Stove(new Vector3(60f, 0f, 0f)), loaded = null;
-            GameObject eye = Eye(kept.transform.position);
+            GameObject eye = Host.Eye(kept.transform.position).gameObject;
             try
             {
                 TinyStovePlugin.ChimneyDefault.Value = 1.5f;
@@ -146,7 +137,7 @@ namespace BetterStoves.Tests
             float chimney = TinyStovePlugin.ChimneyDefault.Value;
             var window = (ConfigurationManager.ConfigurationManagerPlugin)Chainloader.PluginInfos["com.bepis.bepinex.configurationmanager"].Instance;
             ShipItem stove = Stove(new Vector3(80f, 0f, 0f));
-            GameObject eye = Eye(stove.transform.position);
+            GameObject eye = Host.Eye(stove.transform.position).gameObject;
             try
             {
                 TinyStovePlugin.ChimneyDefault.Value = 1.5f;

@@ -51,13 +51,6 @@ namespace BetterStoves.Tests
             return go;
         }
 
-        static Camera Eye(Vector3 at)
-        {
-            var go = new GameObject("eye") { tag = "MainCamera" };
-            go.transform.position = at;
-            return go.AddComponent<Camera>();
-        }
-
         [Fact]
         public void J2_InTheDirectoryPutBackAndNeverOverAnotherMods()
         {
@@ -191,7 +184,7 @@ namespace BetterStoves.Tests
             var shop = Row("island 4 test port", -4f, 6f);
             // a general goods shop, no stock stove: sold there only while marked
             var goods = Shop("island 5 goods shop", new Vector3(200f, 0f, 0f), new Vector3(10f, 4f, 10f), (new Vector3(202f, 0f, 0f), PrefabsDirectory.Log));
-            var eye = Eye(new Vector3(4f, 1.6f, 2f));
+            var eye = Host.Eye(new Vector3(4f, 1.6f, 2f));
             eye.transform.rotation = Quaternion.Euler(0f, 90f, 0f);
             Action<ConfigEntry<bool>, string> flip = (e, note) =>
             {
@@ -288,7 +281,7 @@ namespace BetterStoves.Tests
             float was = StoveLooks.Default<float>(T.LookChimney);
             GameObject a = Owned(new Vector3(300f, 0f, 0f)), b = Owned(new Vector3(310f, 0f, 0f)), sale = Owned(new Vector3(300f, 0f, 1f));
             sale.GetComponent<ShipItem>().sold = false;
-            var eye = Eye(new Vector3(300.5f, 1f, 0f));
+            var eye = Host.Eye(new Vector3(300.5f, 1f, 0f));
             Func<GameObject, string, Transform> piece = (s, n) => s.transform.Find("stove_" + n);
             Func<GameObject, MeshRenderer> glass = s => piece(s, "glass").GetComponent<MeshRenderer>();
             // b's pane a quad facing forward, to see the crinkled pane's tiling (one repeat per 0.4)
