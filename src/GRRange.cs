@@ -240,7 +240,7 @@ namespace BetterStoves
 
             // The spit turns while there is fuel in the stove and the setting allows it.
             if (spit != null && _fuelNow > 0 && GalleyRangePlugin.SpitTurns != null && GalleyRangePlugin.SpitTurns.Value)
-                spit.Rotate(Vector3.right, 36f * Time.deltaTime, Space.World);
+                spit.Rotate(transform.right, 36f * Time.deltaTime, Space.World);
 
             // The firebox glow rides the inside bulb: full out when it burns hot, dim when it runs low, off when it
             // is not lit at all.

@@ -1027,9 +1027,9 @@ namespace BetterStoves
                     // When all are taken, the log stays where the stock code put it.
                     Vector3 p = mouth + new Vector3((i % 3 - 1) * 0.42f, 0.02f + ((i / 3) % 4) * 0.09f, (i / 12) * 0.10f);
                     bool free = true;
-                    // Any log already within 0.1 m of the spot (squared distance 0.01) counts as
-                    // being in it.
-                    foreach (Vector3 q in taken) if ((q - p).sqrMagnitude < 0.01f) { free = false; break; }
+                    // Any log already within 4 cm of the spot (squared distance 0.0016), below the
+                    // spots' spacing, counts as being in it.
+                    foreach (Vector3 q in taken) if ((q - p).sqrMagnitude < 0.0016f) { free = false; break; }
                     if (!free) continue;
                     item.transform.localRotation = Quaternion.Euler(0f, (i % 3 - 1) * 8f, 0f);
                     item.transform.localPosition = p;

@@ -68,9 +68,10 @@ namespace BetterStoves
         }
 
         // The pane's default was "clear" before it became "crinkled", and an older
-        // config file still holds "clear". It is moved to "crinkled" once, the F1
-        // line and the default alike; a hidden line records that this was done,
-        // so a player who picks "clear" afterwards keeps it.
+        // config file still holds "clear". Each of the two lines, the F1 line
+        // and the default, that holds "clear" is moved to "crinkled" once, and a
+        // line holding anything else is left; a hidden line records that this
+        // was done, so a player who picks "clear" afterwards keeps it.
         internal static void CrinkleOnce(ConfigFile cfg, string section, ConfigEntry<string> glass, Look l)
         {
             var done = cfg.Bind(section, "Glass pane crinkled once", false,
@@ -78,12 +79,11 @@ namespace BetterStoves
                     null, new System.ComponentModel.BrowsableAttribute(false)));
             if (done.Value) return;
             done.Value = true;
-            if (glass.Value != "clear") return;
             _syncing = true;
             try
             {
-                glass.Value = "crinkled";
-                l.deflt.SetSerializedValue("crinkled");
+                if (glass.Value == "clear") glass.Value = "crinkled";
+                if (l.deflt.GetSerializedValue() == "clear") l.deflt.SetSerializedValue("crinkled");
             }
             finally { _syncing = false; }
         }

@@ -202,23 +202,32 @@ namespace BetterStoves.Tests
             Host.Start();
             G.LogsAtOnce.Value = 2;
             GRRange range = Owned<GRRange>(32702);
-            ShipItem[] logs = Enumerable.Range(0, 3).Select(i => Owned<ShipItem>(150)).ToArray();
+            // A firebox built with the largest Firewood setting, 24.
+            Traverse.Create(range.fuel).Field("maxFuel").SetValue(24);
+            ShipItem[] logs = Enumerable.Range(0, 25).Select(i => Owned<ShipItem>(150)).ToArray();
             try
             {
-                foreach (ShipItem log in logs) range.fuel.InsertFuel(log);
+                foreach (ShipItem log in logs.Take(24)) range.fuel.InsertFuel(log);
                 for (int i = 0; i < 3; i++)
                 {
                     Assert.Same(range.transform, logs[i].transform.parent);
                     Near(range.fuel.transform.localPosition + new Vector3((i - 1) * 0.42f, 0.02f, 0f), logs[i].transform.localPosition, 0.001f);
                 }
+                // Each of the 24 lies in a bunk of its own.
+                for (int i = 0; i < 24; i++)
+                    for (int j = i + 1; j < 24; j++)
+                        Assert.True((logs[i].transform.localPosition - logs[j].transform.localPosition).magnitude >= 0.08f, "logs " + i + " and " + j);
                 EngineLoop.Run(50);
                 Assert.True(logs[0].health < 199f && logs[1].health < 199f);
                 Assert.Equal(200f, logs[2].health);
 
+                Vector3 bunk = logs[0].transform.localPosition;
                 logs[0].health = 0.01f;
                 EngineLoop.Run(50);
                 Assert.True(logs[0] == null);
                 Assert.True(logs[2].health < 199f);
+                range.fuel.InsertFuel(logs[24]);
+                Near(bunk, logs[24].transform.localPosition, 0.001f);
             }
             finally
             {
@@ -329,7 +338,8 @@ namespace BetterStoves.Tests
         {
             Host.Start();
             ShipItemStove range = Owned<ShipItemStove>(32702);
-            range.transform.position = new Vector3(3f, 0f, 0f);
+            // A ship's heading is almost never 0.
+            range.transform.SetPositionAndRotation(new Vector3(3f, 0f, 0f), Quaternion.Euler(0f, 90f, 0f));
             ShipItemSoup pot = Owned<ShipItemSoup>(156), pan = Owned<ShipItemSoup>(156);
             CookableFood meat = Meat(), fish = Meat();
             ShipItem log = Owned<ShipItem>(150);
@@ -357,6 +367,8 @@ namespace BetterStoves.Tests
                 range.GetComponent<GRRange>().fuel.InsertFuel(log);
                 EngineLoop.Run(50);
                 Assert.InRange(Quaternion.Angle(still, spit.rotation), 20f, 50f);
+                // It turns about the range's own rod, the range's x axis.
+                Near(range.transform.right, spit.rotation * Quaternion.Inverse(still) * range.transform.right, 0.001f);
                 G.SpitTurns.Value = false;
                 still = spit.rotation;
                 EngineLoop.Run(25);

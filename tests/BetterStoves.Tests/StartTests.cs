@@ -44,21 +44,39 @@ namespace BetterStoves.Tests
             }
         }
 
+        // A section's text, from its header to the next one.
+        private static string Section(string text, string section)
+        {
+            int at = text.IndexOf("[" + section + "]");
+            int end = text.IndexOf("\n[", at + 1);
+            return end < 0 ? text.Substring(at) : text.Substring(at, end - at);
+        }
+
         [Fact]
-        public void AnOlderConfigsClearPaneIsCrinkledOnceAndAPlayersClearStays()
+        public void AnOlderConfigsClearPaneIsCrinkledOnceLineByLineAndAPlayersClearStays()
         {
             string folder = Path.Combine(Path.GetTempPath(), "betterstoves-start-" + Guid.NewGuid().ToString("N"));
             string cfg = Path.Combine(folder, "BepInEx", "config", "com.alsatra.sailwind.betterstoves.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(cfg));
-            File.WriteAllText(cfg, "[Tiny Stove]\n\nGlass pane = clear\n");
+            File.WriteAllText(cfg, "[Tiny Stove]\n\nGlass pane = game\nDefault Glass pane = clear\n\n" +
+                "[Cabin Stove]\n\nGlass pane = clear\nDefault Glass pane = game\n");
             RunStart(folder);
             string text = File.ReadAllText(cfg);
-            Assert.Contains("\nGlass pane = crinkled", text);
-            Assert.Contains("\nDefault Glass pane = crinkled", text);
+            Assert.Contains("\nGlass pane = game", Section(text, "Tiny Stove"));
+            Assert.Contains("\nDefault Glass pane = crinkled", Section(text, "Tiny Stove"));
+            Assert.Contains("\nGlass pane = crinkled", Section(text, "Cabin Stove"));
+            Assert.Contains("\nDefault Glass pane = game", Section(text, "Cabin Stove"));
 
-            File.WriteAllText(cfg, text.Replace("\nGlass pane = crinkled", "\nGlass pane = clear"));
+            // The player picks clear on the tiny stove; the cabin stove's section is an older one again, both clear.
+            string cabin = Section(text, "Cabin Stove");
+            text = text.Replace(cabin, "[Cabin Stove]\n\nGlass pane = clear\nDefault Glass pane = clear\n\n")
+                .Replace("\nGlass pane = game", "\nGlass pane = clear");
+            File.WriteAllText(cfg, text);
             RunStart(folder);
-            Assert.Contains("\nGlass pane = clear", File.ReadAllText(cfg));
+            text = File.ReadAllText(cfg);
+            Assert.Contains("\nGlass pane = clear", Section(text, "Tiny Stove"));
+            Assert.Contains("\nGlass pane = crinkled", Section(text, "Cabin Stove"));
+            Assert.Contains("\nDefault Glass pane = crinkled", Section(text, "Cabin Stove"));
             Directory.Delete(folder, true);
         }
     }
