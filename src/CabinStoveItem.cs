@@ -22,6 +22,7 @@ namespace BetterStoves
 
         public float insideFull = 1.7f;
         float _applied = -1f, _glowFull = -1f, _seed = -1f;
+        Material _coalsOwn;
         int _looksSeen = -1;
         static int _reported = 0;
 
@@ -184,6 +185,8 @@ namespace BetterStoves
             if (inside == null) return;
             // One random offset per stove keeps several stoves from flickering in step.
             if (_seed < 0f) _seed = UnityEngine.Random.Range(0f, 100f);
+            // The coals of every stove share one material, so each stove's coals get a copy of their own for their glow.
+            if (_coalsOwn == null && coals != null && coals.Length > 0 && coals[0] != null) { _coalsOwn = new Material(coals[0].sharedMaterial); foreach (var c in coals) if (c != null) c.sharedMaterial = _coalsOwn; }
             // The glow's design intensity is captured once, on the first frame, and later frames
             // scale from it.
             if (_glowFull < 0f && glow != null) _glowFull = glow.intensity;

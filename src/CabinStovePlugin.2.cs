@@ -1110,6 +1110,9 @@ namespace BetterStoves
                     // again every frame.
                     MarkSpot.Value = false;
                     Mark();
+                    // The old spot goes only at the end of this frame, so the shops wait for the
+                    // next Update.
+                    return;
                 }
             }
             catch (Exception e) { Logger.LogWarning("Cabin Stove (mark): " + e.Message); }

@@ -75,8 +75,8 @@ namespace BetterStoves
 
         void OnEnable()
         {
-            // A re-enabled leaf is shown shut unless it is in mid-swing.
-            try { if (leaf != null && !_moving) { open = false; leaf.localRotation = shutRot; } } catch (Exception) { }
+            // A re-enabled leaf is shown shut; a swing that the disable stopped is over.
+            try { if (leaf != null) { _moving = false; open = false; leaf.localRotation = shutRot; } } catch (Exception) { }
         }
     }
 }

@@ -1386,6 +1386,9 @@ namespace BetterStoves
                         // MarkSpot cannot leave it firing every frame.
                         k.MarkSpot.Value = false;
                         MarkSpot(k);
+                        // A cleared spot goes only at the end of this frame, so the scan waits
+                        // for the next Update.
+                        return;
                     }
                 }
                 catch (Exception e)
@@ -1398,6 +1401,7 @@ namespace BetterStoves
                     {
                         k.RemoveSpot.Value = false;
                         RemoveSpotHere(k);
+                        return;
                     }
                 }
                 catch (Exception e)
@@ -1502,7 +1506,7 @@ namespace BetterStoves
             foreach (var c in kids)
                 UnityEngine.Object.Destroy(c.gameObject);
             // The shop is taken off the done list and its refusal log is reset, and the next scan
-            // runs at once, so the new mark or the stove's row spot appears without waiting.
+            // runs on the next frame, so the new mark or the stove's row spot appears without waiting.
             k.shopsDone.Remove(parent);
             _refused.Remove(ShopName(parent) + k.name);
             _nextShopCheck = 0f;

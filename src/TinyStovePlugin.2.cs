@@ -836,6 +836,9 @@ namespace BetterStoves
                 {
                     MarkSpot.Value = false;       // a button
                     Mark();
+                    // The old spot goes only at the end of this frame, so the shops wait for the
+                    // next Update.
+                    return;
                 }
             }
             catch (Exception e) { Logger.LogWarning("Tiny Stove (mark): " + e.Message); }
@@ -847,6 +850,7 @@ namespace BetterStoves
                 {
                     RemoveSpot.Value = false;
                     RemoveHere();
+                    return;
                 }
             }
             catch (Exception e) { Logger.LogWarning("Tiny Stove (remove mark): " + e.Message); }
@@ -915,7 +919,7 @@ namespace BetterStoves
             Logger.LogInfo("Tiny Stove: the spot marked at (" + local.x.ToString("0.00") + ", " + local.z.ToString("0.00") + ") in '" +
                 shop.name + "', facing " + yaw.ToString("0") + " degrees (" + PortMarks.Read(Marks).Count + " port(s) marked).");
             // Destroying the spot and forgetting the shop makes PlaceAtStoveShops rebuild it on
-            // the very next pass, since the timer is zeroed.
+            // the next frame's pass, since the timer is zeroed.
             foreach (Transform c in shop)
                 if (c.name == SpotName) Destroy(c.gameObject);
             _shopsDone.Remove(shop);

@@ -422,6 +422,16 @@ namespace BetterStoves.Tests
                 hand.PickUpItem(st);
                 Assert.Null(hand.GetHeldItem());
                 Assert.Equal("Open the oven door to take it out.", NotificationUi.instance.text);
+
+                hand.Click(door);                                        // a swing cut short: the door stowed and back
+                EngineLoop.Run(5);
+                door.gameObject.SetActive(false);
+                door.gameObject.SetActive(true);
+                Assert.False(door.open);
+                Assert.Equal(door.shutRot, door.leaf.localRotation);
+                hand.Click(door);
+                EngineLoop.Run(30);
+                Assert.Equal(door.openRot, door.leaf.localRotation);
             }
             finally
             {
