@@ -1,8 +1,3 @@
-using BepInEx;
-using BepInEx.Logging;
-using HarmonyLib;
-using UnityEngine;
-
 namespace BetterStoves {
     /// <summary>
     /// Adds no members of its own; everything comes from StoveLogOrder.
