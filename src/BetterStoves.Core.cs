@@ -241,7 +241,7 @@ namespace BetterStoves {
                 if (logs < 1) logs = 1;
                 // Heat is only ever scaled up: stock 3 with 1 log gives 3 times, 2 logs give 1.5
                 // times, and 4 logs leave it unchanged.
-                if (stock > logs) heat *= (float)stock / (float)logs;
+                if (stock > logs) heat *= (float)stock / logs;
             } catch (Exception) { }
         }
 

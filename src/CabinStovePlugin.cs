@@ -282,7 +282,7 @@ namespace BetterStoves
             tex.wrapMode = TextureWrapMode.Repeat;
             tex.filterMode = FilterMode.Trilinear;
             Color[] cols = new Color[n * n];
-            Color rdr = new Color(0.34f, 0.20f, 0.09f), dk = new Color(0.16f, 0.08f, 0.035f);
+            Color pale = new Color(0.34f, 0.20f, 0.09f), dark = new Color(0.16f, 0.08f, 0.035f);
             for (int y = 0; y < n; y++)
                 for (int x = 0; x < n; x++)
                 {
@@ -292,7 +292,7 @@ namespace BetterStoves
                     // dark bands, and the curl noise bends them.
                     float ring = Mathf.Pow((Mathf.Sin((u + curl) * 60f) * 0.5f + 0.5f), 3f);
                     float fine = Mathf.PerlinNoise(u * 2f + 9.9f, v * 2f + 4.4f);
-                    Color c = Color.Lerp(rdr, dk, 0.25f + 0.55f * ring + 0.2f * fine);
+                    Color c = Color.Lerp(pale, dark, 0.25f + 0.55f * ring + 0.2f * fine);
                     c.a = 1f;
                     cols[y * n + x] = c;
                 }
@@ -730,8 +730,8 @@ namespace BetterStoves
                     // 105. It is written back into the fuel trigger so the game turns it on and
                     // off.
                     GameObject aestrin = 105 < dir.directory.Length ? dir.directory[105] : null;
-                    StoveFuelTrigger ref105 = aestrin != null ? aestrin.GetComponentInChildren<StoveFuelTrigger>(true) : null;
-                    ParticleSystem fromAestrin = ref105 != null ? Traverse.Create(ref105).Field("smokeParticles").GetValue<ParticleSystem>() : null;
+                    StoveFuelTrigger aestrinFuel = aestrin != null ? aestrin.GetComponentInChildren<StoveFuelTrigger>(true) : null;
+                    ParticleSystem fromAestrin = aestrinFuel != null ? Traverse.Create(aestrinFuel).Field("smokeParticles").GetValue<ParticleSystem>() : null;
                     if (fromAestrin != null)
                     {
                         smoke = UnityEngine.Object.Instantiate(fromAestrin.gameObject, root).GetComponent<ParticleSystem>();

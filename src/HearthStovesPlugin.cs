@@ -846,8 +846,8 @@ namespace BetterStoves
             // sinks the galley by the same Bed.
             if (galley)
             {
-                box.center += new Vector3(0f, 0.0125f, 0f);
-                box.size -= new Vector3(0f, 0.025f, 0f);
+                box.center += new Vector3(0f, Bed / 2f, 0f);
+                box.size -= new Vector3(0f, Bed, 0f);
             }
 
             StoveFuelTrigger fuelTrigger = root.GetComponentInChildren<StoveFuelTrigger>(true);
