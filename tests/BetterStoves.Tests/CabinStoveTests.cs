@@ -62,7 +62,7 @@ namespace BetterStoves.Tests
         private static Transform[] Spots(Transform seller) { return seller.Cast<Transform>().Where(c => c.name == "cabin stove (shop spot)").ToArray(); }
 
         [Fact]
-        public void J3_BuiltFromTheAlAnkhIntoSaveNumber32704()
+        public void BuiltFromTheAlAnkhIntoSaveNumber32704()
         {
             Host.Start();
             GameObject t = Template;
@@ -87,7 +87,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J3_AnotherModsSlotIsNotTaken()
+        public void AnotherModsSlotIsNotTaken()
         {
             Host.Start();
             GameObject ours = Template, other = new GameObject("someone's barrel");
@@ -108,10 +108,10 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J6_ForSaleAlongTheRowInsideTheShopClearOfOtherSpots_NoneWhenOff_NoneWithNoClearPlaceInside()
+        public void ForSaleAlongTheRowInsideTheShopClearOfOtherSpots_NoneWhenOff_NoneWithNoClearPlaceInside()
         {
             Host.Start();
-            GameObject wide = Shop("cabin seller J6", 500f, 500f, 0f, out Transform seller);
+            GameObject wide = Shop("cabin seller wide", 500f, 500f, 0f, out Transform seller);
             GameObject narrow = Shop("cabin seller narrow", 540f, 500f, 0f, out Transform tight, 3f);
             try
             {
@@ -152,10 +152,10 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J7_MarkingWhereIStandMovesTheSpotThereAndSwitchesOff()
+        public void MarkingWhereIStandMovesTheSpotThereAndSwitchesOff()
         {
             Host.Start();
-            GameObject root = Shop("cabin seller J7", -500f, 500f, 90f, out Transform seller);
+            GameObject root = Shop("cabin seller turned", -500f, 500f, 90f, out Transform seller);
             Camera eye = null;
             try
             {
@@ -167,9 +167,9 @@ namespace BetterStoves.Tests
                 EngineLoop.Run(3);
                 Assert.False(MarkSpot.Value);
                 Assert.True(UseMarked.Value);
-                Assert.Equal("cabin seller J7", MarkedShop.Value);
+                Assert.Equal("cabin seller turned", MarkedShop.Value);
                 Assert.Equal(new[] { -3f, 1.5f, 180f }, new[] { SpotX.Value, SpotZ.Value, SpotYaw.Value }.Select(v => (float)System.Math.Round(v, 2)));
-                Assert.Contains("Marked spot shop = cabin seller J7", File.ReadAllText(Path.Combine(Host.Folder, "BepInEx", "config", "com.alsatra.sailwind.betterstoves.cfg")));
+                Assert.Contains("Marked spot shop = cabin seller turned", File.ReadAllText(Path.Combine(Host.Folder, "BepInEx", "config", "com.alsatra.sailwind.betterstoves.cfg")));
                 Assert.Equal("Cabin stove spot marked here.", NotificationUi.instance.text);
                 Transform spot = Assert.Single(Spots(seller));
                 Assert.NotEqual(was, spot.position);
@@ -223,7 +223,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J8_NineLogPlaces_LogsBurnOneAtATimeInTheOrderPutIn_AFullLoadLastsTheSetHours()
+        public void NineLogPlaces_LogsBurnOneAtATimeInTheOrderPutIn_AFullLoadLastsTheSetHours()
         {
             Host.Start();
             GameObject stove = Stove(800f);
@@ -288,7 +288,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J10_LooksSetBesideAStoveSetThatStoveOnly_ElsewhereTheDefault()
+        public void LooksSetBesideAStoveSetThatStoveOnly_ElsewhereTheDefault()
         {
             Host.Start();
             GameObject near = Stove(700f), far = Stove(710f);
@@ -334,7 +334,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J23_ShapeReportsOnlyWhenSwitchedOn_AfterAppearingAndAfterADrop()
+        public void ShapeReportsOnlyWhenSwitchedOn_AfterAppearingAndAfterADrop()
         {
             Host.Start();
             GameObject quiet = Stove(900f), loud = null, hand = new GameObject("hand");

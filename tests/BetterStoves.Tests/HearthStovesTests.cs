@@ -68,7 +68,7 @@ namespace BetterStoves.Tests
         private static void Near(Vector3 want, Vector3 got) { Assert.True((want - got).magnitude < 0.01f, want + " != " + got); }
 
         [Fact]
-        public void J5_BothStovesBuiltFromTheAestrinStoveWithOvenAndDoor()
+        public void BothStovesBuiltFromTheAestrinStoveWithOvenAndDoor()
         {
             Host.Start();
             foreach (HearthStovesPlugin.Kind k in HearthStovesPlugin.Kinds)
@@ -91,7 +91,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J5_AnotherModsSlotIsLeftWithoutAModelAPlainStandInWithoutADoorPieceAPlainOvenDoor()
+        public void AnotherModsSlotIsLeftWithoutAModelAPlainStandInWithoutADoorPieceAPlainOvenDoor()
         {
             Host.Start();
             PrefabsDirectory game = PrefabsDirectory.instance;
@@ -158,7 +158,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J6_ForSaleBesideTheStockStovesAndAtMarksWithBoilersAndNoneWhenSwitchedOff()
+        public void ForSaleBesideTheStockStovesAndAtMarksWithBoilersAndNoneWhenSwitchedOff()
         {
             Host.Start();
             string marks = Cam.Marks.Value;
@@ -203,7 +203,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J7_MarkAndRemoveASpotPerKindKeptInMarkedSpotsAndTheirRefusals()
+        public void MarkAndRemoveASpotPerKindKeptInMarkedSpotsAndTheirRefusals()
         {
             Host.Start();
             string marks = Cam.Marks.Value, galMarks = Gal.Marks.Value;
@@ -259,7 +259,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J8_LogsBurnInTheOrderPutInForTheSetHoursLaidInTheirPlaces()
+        public void LogsBurnInTheOrderPutInForTheSetHoursLaidInTheirPlaces()
         {
             Host.Start();
             float scale = Sun.sun.timescale;
@@ -304,7 +304,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J10_ChimneyPerKindAndBrickLooksPerStoveWithin2mElseTheDefault()
+        public void ChimneyPerKindAndBrickLooksPerStoveWithin2mElseTheDefault()
         {
             Host.Start();
             try
@@ -350,7 +350,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J21_TheOvenDoorSwingsTheMouthTakesOvenFoodItBakesOnlyShutAndHoldsTheStove()
+        public void TheOvenDoorSwingsTheMouthTakesOvenFoodItBakesOnlyShutAndHoldsTheStove()
         {
             Host.Start();
             Func<CookableFood, bool> takes = GRSlot.OvenTakes;
@@ -441,7 +441,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J21_LooseFoodInAnEmptyOvenIsPutBackAllFoodAfterALoadThenOnlyNearFood()
+        public void LooseFoodInAnEmptyOvenIsPutBackAllFoodAfterALoadThenOnlyNearFood()
         {
             Host.Start();
             Func<CookableFood, bool> takes = GRSlot.OvenTakes;

@@ -52,7 +52,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J2_InTheDirectoryPutBackAndNeverOverAnotherMods()
+        public void InTheDirectoryPutBackAndNeverOverAnotherMods()
         {
             Host.Start();
             var dir = PrefabsDirectory.instance;
@@ -92,7 +92,7 @@ namespace BetterStoves.Tests
 
         // A start of its own (the example, in a copy of the output folder) without the bundles and with an old single mark.
         [Fact]
-        public void J2_J7_StartWithoutTheBundleAndWithAnOldSingleMark()
+        public void StartWithoutTheBundleAndWithAnOldSingleMark()
         {
             Host.Start();
             string run = Path.Combine(Host.Folder, "start-" + Guid.NewGuid().ToString("N"));
@@ -123,7 +123,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J6_TheFortGetsOurSpawnerAtItsMarkAfterTheSettlingChecks()
+        public void TheFortGetsOurSpawnerAtItsMarkAfterTheSettlingChecks()
         {
             Host.Start();
             // the shop box stops 3 m short of the Fort's default mark (-25.632, 68.053, facing 57)
@@ -159,7 +159,7 @@ namespace BetterStoves.Tests
         [InlineData(-2.2f, 1.8f, false, true, -1f)] // the shop ends: before the first
         [InlineData(-0.5f, 1.5f, false, true, float.NaN)] // no room inside: not sold
         [InlineData(-2.2f, 5f, false, false, float.NaN)]  // "Sell at the Fort" off
-        public void J6_AShopWithNoMarkGetsASpotAlongTheRowInsideItClearOfOthers(float lo, float hi, bool blocked, bool sell, float x)
+        public void AShopWithNoMarkGetsASpotAlongTheRowInsideItClearOfOthers(float lo, float hi, bool blocked, bool sell, float x)
         {
             Host.Start();
             var shop = Row("island 3 test shop", lo, hi);
@@ -176,7 +176,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J7_MarkAndRemoveTheSpotWhereIStand()
+        public void MarkAndRemoveTheSpotWhereIStand()
         {
             Host.Start();
             string marks = T.Marks.Value;
@@ -229,7 +229,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J8_LogsBurnOneAtATimeInTheirOrderInTheirBunksForTheLoadHours()
+        public void LogsBurnOneAtATimeInTheirOrderInTheirBunksForTheLoadHours()
         {
             Host.Start();
             float timescale = Sun.sun.timescale;
@@ -272,7 +272,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J10_LooksSetNearAStoveForItOnlyElseForTheRestAndTheOneForSale()
+        public void LooksSetNearAStoveForItOnlyElseForTheRestAndTheOneForSale()
         {
             Host.Start();
             float chimney = T.ChimneyDefault.Value;
@@ -338,7 +338,7 @@ namespace BetterStoves.Tests
         }
 
         [Fact]
-        public void J23_ShapeLinesThreeSecondsAfterAppearingAndAfterADrop()
+        public void ShapeLinesThreeSecondsAfterAppearingAndAfterADrop()
         {
             Host.Start();
             var quiet = Owned(new Vector3(700f, 0f, 0f));
